@@ -19,6 +19,20 @@ public sealed class EnginePublicKey
 }
 
 /// <summary>
+/// The v1 sealed envelope: the RSA-wrapped AES key (ek, sent with requests only), the GCM nonce,
+/// ciphertext and tag, all base64.
+/// </summary>
+public sealed class EngineEnvelope
+{
+    [JsonPropertyName("v")]   public int V { get; set; }
+    [JsonPropertyName("kid")] public string Kid { get; set; } = "";
+    [JsonPropertyName("ek")]  public string Ek { get; set; } = "";
+    [JsonPropertyName("iv")]  public string? Iv { get; set; }
+    [JsonPropertyName("ct")]  public string? Ct { get; set; }
+    [JsonPropertyName("tag")] public string? Tag { get; set; }
+}
+
+/// <summary>
 /// Hybrid envelope crypto against the engine (format v1):
 ///
 ///   seal: a fresh random 32-byte AES key; encrypt the text with AES-256-GCM
