@@ -112,7 +112,7 @@ public sealed class OfficeScanner : IDisposable
                 HighlightWordRange(doc, positions[i], items[i], result.MatchesPerItem[i]);
             report.Items.Add(new FlaggedItem
             {
-                Location = $"Paragraph {report.Items.Count + 1}",
+                Location = $"Paragraph {i + 1}",
                 Words = result.MatchesPerItem[i],
                 Snippet = BatchScanner.Snippet(items[i], 60),
                 Tag = new[] { positions[i], positions[i] + items[i].Length },
