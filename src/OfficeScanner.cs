@@ -13,6 +13,8 @@ public sealed class OfficeScanner : IDisposable
     private readonly MetisApiClient _client;
     private object? _app;
     private bool _ownsApp;
+    // The kind of application that was looked up, so a Scan of another kind looks up its own.
+    private string _appKind = "";
     private bool _disposed;
     private readonly List<object> _comRefs = new();
     private string _kind = "";
@@ -68,11 +70,14 @@ public sealed class OfficeScanner : IDisposable
         // produced it.
         _client.ScanContext = "word";
         _kind = "word";
-        if (_app == null)
+        if (_app == null || (_ownsApp && _appKind != "word"))
         {
+            ComHelper.Release(_app);
+            _app = null;
             _app = ComHelper.GetActive("Word.Application")
                 ?? throw new InvalidOperationException("Word is not running. Open your document in Word first.");
             _ownsApp = true;
+            _appKind = "word";
         }
         dynamic app = _app;
         dynamic doc = app.ActiveDocument ?? throw new InvalidOperationException("No document is open in Word.");
@@ -101,6 +106,7 @@ public sealed class OfficeScanner : IDisposable
         if (items.Count == 0)
         {
             report.Summary = "Nothing to scan - the document has no text.";
+            ComHelper.Release(doc);
             return report;
         }
 
@@ -124,8 +130,7 @@ public sealed class OfficeScanner : IDisposable
             $"Paragraphs scanned  : {items.Count}  ({result.TotalChars} chars)",
             result, report.Items.Count,
             _settings.HighlightMatches ? "Matched words are highlighted in yellow." : "");
-        // The document is released here only on the normal path, after the summary has read its
-        // name.
+        // The document is released after the summary has read its name.
         ComHelper.Release(doc);
         return report;
     }
@@ -163,11 +168,14 @@ public sealed class OfficeScanner : IDisposable
     {
         _client.ScanContext = "excel";
         _kind = "excel";
-        if (_app == null)
+        if (_app == null || (_ownsApp && _appKind != "excel"))
         {
+            ComHelper.Release(_app);
+            _app = null;
             _app = ComHelper.GetActive("Excel.Application")
                 ?? throw new InvalidOperationException("Excel is not running. Open your workbook in Excel first.");
             _ownsApp = true;
+            _appKind = "excel";
         }
         dynamic app = _app;
         dynamic book = app.ActiveWorkbook ?? throw new InvalidOperationException("No workbook is open in Excel.");
@@ -218,6 +226,7 @@ public sealed class OfficeScanner : IDisposable
         if (items.Count == 0)
         {
             report.Summary = "Nothing to scan - no text cells found in the workbook.";
+            ComHelper.Release(book);
             return report;
         }
 
@@ -287,11 +296,14 @@ public sealed class OfficeScanner : IDisposable
     {
         _client.ScanContext = "powerpoint";
         _kind = "ppt";
-        if (_app == null)
+        if (_app == null || (_ownsApp && _appKind != "ppt"))
         {
+            ComHelper.Release(_app);
+            _app = null;
             _app = ComHelper.GetActive("PowerPoint.Application")
                 ?? throw new InvalidOperationException("PowerPoint is not running. Open your presentation first.");
             _ownsApp = true;
+            _appKind = "ppt";
         }
         dynamic app = _app;
         dynamic pres = app.ActivePresentation ?? throw new InvalidOperationException("No presentation is open in PowerPoint.");
@@ -312,6 +324,7 @@ public sealed class OfficeScanner : IDisposable
         if (items.Count == 0)
         {
             report.Summary = "Nothing to scan - no text found in the presentation.";
+            ComHelper.Release(pres);
             return report;
         }
 
