@@ -66,13 +66,12 @@ public sealed class MetisApiClient : IDisposable
             maxEditDistance = _settings.MaxEditDistance,
         });
 
-        // The nonce is kept only for a sealed request and is needed to open the engine's sealed
-        // reply.
-        byte[]? clientNonce = null;
+        // The session key is kept only for a sealed request and is needed to open the engine's
+        // sealed reply.
+        byte[]? sessionKey = null;
         if (_settings.Encrypt && EnsureEngineKey())
         {
-            var (env, nonce) = _crypto.Seal(text);
-            clientNonce = nonce;
+            (var env, sessionKey) = _crypto.Seal(text);
             body = JsonSerializer.Serialize(new
             {
                 enc = env,
@@ -111,12 +110,12 @@ public sealed class MetisApiClient : IDisposable
 
         // A sealed reply is opened only when this call itself sealed; the opened body replaces
         // matches, details and cleaned text, and Enc is cleared so callers see a plain payload.
-        if (payload.Enc != null && clientNonce != null)
+        if (payload.Enc != null && sessionKey != null)
         {
-            var body2 = SealedScanBody.Parse(TransportCrypto.Open(payload.Enc, clientNonce));
-            payload.CleanedText = body2.CleanedText ?? "";
-            payload.Matches = body2.Matches ?? new List<string>();
-            payload.Details = body2.Details ?? new List<ScanDetail>();
+            var opened = SealedScanBody.Parse(TransportCrypto.Open(payload.Enc, sessionKey));
+            payload.CleanedText = opened.CleanedText ?? "";
+            payload.Matches = opened.Matches ?? new List<string>();
+            payload.Details = opened.Details ?? new List<ScanDetail>();
             payload.Enc = null;
         }
         return payload;
