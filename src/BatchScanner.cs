@@ -44,28 +44,28 @@ public static class BatchScanner
         Array.Fill(perItem, "");
         int apiCalls = 0;
         int totalChars = items.Sum(i => i.Length);
-        int i0 = 0;
-        while (i0 < items.Count)
+        int first = 0;
+        while (first < items.Count)
         {
             // greedily take items while the joined text stays under BatchChars
-            var start = new StringBuilder();
-            // Indexed by absolute item position; only slots i0..last are meaningful for this
+            var joined = new StringBuilder();
+            // Indexed by absolute item position; only slots first..last are meaningful for this
             // batch.
             var starts = new int[items.Count]; // offsets of each item inside the joined text
-            int last = i0 - 1;
-            for (int k = i0; k < items.Count; k++)
+            int last = first - 1;
+            for (int k = first; k < items.Count; k++)
             {
                 // The first item of a batch is always taken, even if it alone exceeds BatchChars,
                 // so the loop always advances. Example: BatchChars 15000, joined 14990, next item
                 // 12 chars: 14990+12+1 > 15000, so it starts the next batch.
-                if (k > i0 && start.Length + items[k].Length + 1 > settings.BatchChars) break;
-                starts[k] = start.Length;
+                if (k > first && joined.Length + items[k].Length + 1 > settings.BatchChars) break;
+                starts[k] = joined.Length;
                 // The '\n' separator is why each item costs its length plus 1, and why callers
                 // normalize newlines so offsets stay aligned.
-                start.Append(items[k]).Append('\n');
+                joined.Append(items[k]).Append('\n');
                 last = k;
             }
-            var res = client.ScanText(start.ToString());
+            var res = client.ScanText(joined.ToString());
             apiCalls++;
             foreach (var d in res.Details)
             {
@@ -74,7 +74,7 @@ public static class BatchScanner
                 if (term.Length == 0) continue;
                 // a term that crosses the joined boundary belongs to the item
                 // it starts in.
-                for (int k = i0; k <= last; k++)
+                for (int k = first; k <= last; k++)
                 {
                     // A start on the separator itself falls in no item and is dropped.
                     if (d.StartIndex >= starts[k] &&
@@ -90,7 +90,7 @@ public static class BatchScanner
                 }
             }
             // Resumes right after the last item placed in this batch.
-            i0 = last + 1;
+            first = last + 1;
         }
         return new BatchResult
         {
