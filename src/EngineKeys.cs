@@ -157,7 +157,7 @@ public sealed class TransportCrypto : IDisposable
 }
 
 /// <summary>
-/// A decrypted scan request body: the original and cleaned texts, the names
+/// A decrypted scan reply body: the original and cleaned texts, the names
 /// of the matches, and their details.
 /// </summary>
 public sealed class SealedScanBody

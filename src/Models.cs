@@ -45,8 +45,8 @@ public sealed class ScanDetail
     public string MatchedText { get; set; } = "";
 
     /// <summary>
-    /// Only StartIndex is used to assign a match to a batched item; EndIndex is not read by the
-    /// shown code.
+    /// Only StartIndex is used to assign a match to a batched item; EndIndex is not read by this
+    /// library.
     /// </summary>
     [JsonPropertyName("startIndex")]
     public int StartIndex { get; set; }
